@@ -1,0 +1,43 @@
+using System;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Threading.Tasks;
+using System.Web;
+using System.Web.Http;
+using Newtonsoft.Json;
+
+namespace DQR_API.Controllers
+{
+    [Route("api/callback")]
+    public class CallbackController : ApiController
+    {
+        [HttpPost]
+        [Route("receive")]
+        public async Task<IHttpActionResult> ReceiveCallback()
+        {
+            try
+            {
+                var content = await Request.Content.ReadAsStringAsync();
+
+                LogCallback(content);
+
+                return Ok(new { status = "SUCCESS", message = "Callback received" });
+            }
+            catch (Exception ex)
+            {
+                Trace.TraceError("Callback error: " + ex.Message);
+                return Ok(new { status = "SUCCESS", message = "Callback received with errors" });
+            }
+        }
+
+        private void LogCallback(string data)
+        {
+            var logPath = ConfigurationManager.AppSettings["CallbackLogPath"] ?? "~/App_Data/callbacks/";
+            var fileName = string.Format("callback_{0:yyyyMMdd_HHmmss}_{1}.json", DateTime.Now, Guid.NewGuid());
+            var fullPath = Path.Combine(HttpContext.Current.Server.MapPath(logPath), fileName);
+
+            File.WriteAllText(fullPath, data);
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using System.Web.Mvc;
+using Microsoft.CSharp.RuntimeBinder;
+
+namespace DQR_API.Controllers
+{
+    public class HomeController : Controller
+    {
+        public ActionResult Index()
+        {
+            ViewBag.Title = "Home Page";
+
+            return View();
+        }
+    }
+}

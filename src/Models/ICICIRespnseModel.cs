@@ -1,0 +1,6 @@
+using Newtonsoft.Json;
+using System.Web;
+
+namespace DQR_API.Models
+{
+}
