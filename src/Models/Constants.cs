@@ -1,4 +1,3 @@
-using DQR_API.Entity;
 using System;
 using System.Security.Cryptography;
 using System.Text;

@@ -23,4 +23,12 @@ namespace DQR_API.Models
 
     }
 
+    public class TransactionStatusRequest
+    {
+        public string subMerchantId { get; set; }
+        public string merchantId { get; set; }
+        public string terminalId { get; set; }
+        public string merchantTranId { get; set; }
+    }
+
 }

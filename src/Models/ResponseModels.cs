@@ -7,6 +7,18 @@ namespace DQR_API.Models
     {
     }
 
+    public class GetDynamicQrResponse
+    {
+        public int status { get; set; }
+        public string message { get; set; }
+        public string error { get; set; }
+        public string reqId { get; set; }
+        public string timestamp { get; set; }
+        public string qrData { get; set; }
+        public string qrImage { get; set; }
+        public string actualTrnId { get; set; }
+    }
+
     public class EncryptedRequest
     {
         public string requestId { get; set; }
@@ -27,6 +39,12 @@ namespace DQR_API.Models
         public string ResDesc { get; set; }
         public string TimeStamp { get; set; }
         public string TxnId { get; set; }
+    }
+
+    public class IDFCCallbackResponse : ResponseRequest
+    {
+        public string OrgTxnRefId { get; set; }
+        public string ActualTxnId { get; set; }
     }
 
     public class MasterResponse

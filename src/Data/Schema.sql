@@ -1,0 +1,141 @@
+-- MariaDB tables and procedures that stand in for the Oracle schema DbAccess calls, with the
+-- parameter names and order it binds. The start (run.sh) loads this file; it can be run again.
+
+CREATE TABLE IF NOT EXISTS MERCHANT_CALLBACK_API (
+    ID BIGINT AUTO_INCREMENT PRIMARY KEY,
+    PLAZA_CODE INT,
+    LANE_NO INT,
+    HMAC VARCHAR(512),
+    OPERATION_NAME VARCHAR(100),
+    RES_CODE VARCHAR(20),
+    RES_DESC VARCHAR(500),
+    TIMESTAMP_VALUE DATETIME,
+    TXN_ID VARCHAR(100),
+    IS_USED_IN_LANE INT,
+    REMARKS VARCHAR(500),
+    CREATED_BY VARCHAR(50),
+    CREATED_ON DATETIME DEFAULT CURRENT_TIMESTAMP,
+    JSON_RESPONSE LONGTEXT,
+    EXTRA_1 VARCHAR(500),
+    EXTRA_2 VARCHAR(500),
+    EXTRA_3 VARCHAR(500)
+);
+
+CREATE TABLE IF NOT EXISTS DQR_UPI_TXN_REQ (
+    ID BIGINT AUTO_INCREMENT PRIMARY KEY,
+    BANK_NAME VARCHAR(20),
+    ACTUAL_TXN_ID VARCHAR(100),
+    AMOUNT DECIMAL(18,2),
+    CURRENCY VARCHAR(10),
+    MERCHANT_ID VARCHAR(100),
+    TERMINAL_ID VARCHAR(100),
+    ICICI_MERCHANT_TRAN_ID VARCHAR(100),
+    BILL_NUMBER VARCHAR(100),
+    ICICI_JSON_REQUEST LONGTEXT,
+    REQ_ID VARCHAR(100),
+    USER_ID VARCHAR(100),
+    VERSION VARCHAR(20),
+    CLIENT_ID VARCHAR(100),
+    CHANNEL VARCHAR(20),
+    TIMESTAMP_VALUE DATETIME,
+    QR_NOTE VARCHAR(200),
+    VIR_PAY_ADDR VARCHAR(200),
+    QR_INITIATION_MODE VARCHAR(10),
+    IDFC_QR_REF_ID VARCHAR(100),
+    QR_REF_URL VARCHAR(500),
+    QR_REF_CATEGORY VARCHAR(10),
+    QR_EXPIRE DATETIME,
+    IDFC_JSON_REQUEST LONGTEXT,
+    SOURCE_SYSTEM VARCHAR(50),
+    STATUS VARCHAR(20),
+    CHECK_TXN_STATUS INT,
+    EXTRA_1 VARCHAR(500),
+    EXTRA_2 VARCHAR(500),
+    EXTRA_3 VARCHAR(500),
+    CREATED_ON DATETIME DEFAULT CURRENT_TIMESTAMP
+);
+
+DELIMITER //
+
+CREATE OR REPLACE PROCEDURE PROC_INS_MERCHANT_CALLBACK_API(
+    IN P_PLAZA_CODE INT,
+    IN P_LANE_NO INT,
+    IN P_HMAC VARCHAR(512),
+    IN P_OPERATION_NAME VARCHAR(100),
+    IN P_RES_CODE VARCHAR(20),
+    IN P_RES_DESC VARCHAR(500),
+    IN P_TIMESTAMP_VALUE DATETIME,
+    IN P_TXN_ID VARCHAR(100),
+    IN P_IS_USED_IN_LANE INT,
+    IN P_REMARKS VARCHAR(500),
+    IN P_CREATED_BY VARCHAR(50),
+    IN P_JSON_RESPONSE LONGTEXT,
+    IN P_EXTRA_1 VARCHAR(500),
+    IN P_EXTRA_2 VARCHAR(500),
+    IN P_EXTRA_3 VARCHAR(500),
+    OUT P_OUT_ID BIGINT)
+BEGIN
+    INSERT INTO MERCHANT_CALLBACK_API (PLAZA_CODE, LANE_NO, HMAC, OPERATION_NAME, RES_CODE, RES_DESC,
+        TIMESTAMP_VALUE, TXN_ID, IS_USED_IN_LANE, REMARKS, CREATED_BY, JSON_RESPONSE, EXTRA_1, EXTRA_2, EXTRA_3)
+    VALUES (P_PLAZA_CODE, P_LANE_NO, P_HMAC, P_OPERATION_NAME, P_RES_CODE, P_RES_DESC,
+        P_TIMESTAMP_VALUE, P_TXN_ID, P_IS_USED_IN_LANE, P_REMARKS, P_CREATED_BY, P_JSON_RESPONSE, P_EXTRA_1, P_EXTRA_2, P_EXTRA_3);
+    SET P_OUT_ID = LAST_INSERT_ID();
+END //
+
+-- Oracle returns the row through the P_CURSOR ref cursor; here it is the procedure's result set.
+CREATE OR REPLACE PROCEDURE SP_FETCH_CALLBACK_DETAILS(
+    IN P_PLAZA_CODE INT,
+    IN P_LANE_NO INT,
+    IN P_TXN_ID VARCHAR(100))
+BEGIN
+    SELECT HMAC, OPERATION_NAME, RES_CODE, RES_DESC, TXN_ID
+    FROM MERCHANT_CALLBACK_API
+    WHERE PLAZA_CODE = P_PLAZA_CODE AND LANE_NO = P_LANE_NO AND TXN_ID = P_TXN_ID
+    ORDER BY ID DESC
+    LIMIT 1;
+END //
+
+CREATE OR REPLACE PROCEDURE PROC_INSERT_DQR_UPI_TXN_REQ(
+    IN p_bank_name VARCHAR(20),
+    IN p_actual_txn_id VARCHAR(100),
+    IN p_amount DECIMAL(18,2),
+    IN p_currency VARCHAR(10),
+    IN p_merchant_id VARCHAR(100),
+    IN p_terminal_id VARCHAR(100),
+    IN p_icici_merchant_tran_id VARCHAR(100),
+    IN p_bill_number VARCHAR(100),
+    IN p_icici_json_request LONGTEXT,
+    IN p_req_id VARCHAR(100),
+    IN p_user_id VARCHAR(100),
+    IN p_version VARCHAR(20),
+    IN p_client_id VARCHAR(100),
+    IN p_channel VARCHAR(20),
+    IN p_timestamp_value DATETIME,
+    IN p_qr_note VARCHAR(200),
+    IN p_vir_pay_addr VARCHAR(200),
+    IN p_qr_initiation_mode VARCHAR(10),
+    IN p_idfc_qr_ref_id VARCHAR(100),
+    IN p_qr_ref_url VARCHAR(500),
+    IN p_qr_ref_category VARCHAR(10),
+    IN p_qr_expire DATETIME,
+    IN p_idfc_json_request LONGTEXT,
+    IN p_source_system VARCHAR(50),
+    IN p_status VARCHAR(20),
+    IN p_check_txn_status INT,
+    IN p_extra_1 VARCHAR(500),
+    IN p_extra_2 VARCHAR(500),
+    IN p_extra_3 VARCHAR(500),
+    OUT p_out_id DECIMAL(20,0))
+BEGIN
+    INSERT INTO DQR_UPI_TXN_REQ (BANK_NAME, ACTUAL_TXN_ID, AMOUNT, CURRENCY, MERCHANT_ID, TERMINAL_ID,
+        ICICI_MERCHANT_TRAN_ID, BILL_NUMBER, ICICI_JSON_REQUEST, REQ_ID, USER_ID, VERSION, CLIENT_ID, CHANNEL,
+        TIMESTAMP_VALUE, QR_NOTE, VIR_PAY_ADDR, QR_INITIATION_MODE, IDFC_QR_REF_ID, QR_REF_URL, QR_REF_CATEGORY,
+        QR_EXPIRE, IDFC_JSON_REQUEST, SOURCE_SYSTEM, STATUS, CHECK_TXN_STATUS, EXTRA_1, EXTRA_2, EXTRA_3)
+    VALUES (p_bank_name, p_actual_txn_id, p_amount, p_currency, p_merchant_id, p_terminal_id,
+        p_icici_merchant_tran_id, p_bill_number, p_icici_json_request, p_req_id, p_user_id, p_version, p_client_id, p_channel,
+        p_timestamp_value, p_qr_note, p_vir_pay_addr, p_qr_initiation_mode, p_idfc_qr_ref_id, p_qr_ref_url, p_qr_ref_category,
+        p_qr_expire, p_idfc_json_request, p_source_system, p_status, p_check_txn_status, p_extra_1, p_extra_2, p_extra_3);
+    SET p_out_id = LAST_INSERT_ID();
+END //
+
+DELIMITER ;
