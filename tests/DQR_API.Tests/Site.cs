@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -23,6 +24,8 @@ namespace DQR_API.Tests
         public static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
         public static string Key(string file) => Path.Combine(Root, ".run", "keys", file);
         public static string Dir(string site) => Path.Combine(Root, ".run", "sites", site);
+        public static readonly string ClientSecret = System.Xml.Linq.XDocument.Load(Path.Combine(Root, "src", "Web.config"))
+            .Descendants("add").First(e => (string)e.Attribute("key") == "ClientSecret").Attribute("value").Value;
 
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromMinutes(2) };
         private static readonly Random Random = new Random();
@@ -33,7 +36,7 @@ namespace DQR_API.Tests
         /// <summary>A lane transaction id of plaza 1, lane 23.</summary>
         public static long NewTxnId()
         {
-            lock (Random) return 1230000 + Random.Next(10000);
+            lock (Random) return 1230000000 + Random.Next(10000000);
         }
 
         public static async Task<(HttpStatusCode status, string body)> Send(HttpMethod method, string url, string body = null,
