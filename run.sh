@@ -60,19 +60,21 @@ SQL
     mysql -uroot dqr_api < src/Data/Schema.sql
 }
 
-stop_pid() {
-    if [ -f "$1" ]; then
-        kill "$(cat "$1")" 2>/dev/null || true
-        rm -f "$1"
-    fi
+# Stops the processes whose command line holds $1, and waits until they are gone.
+stop() {
+    pkill -f -- "$1" || return 0
+    for _ in $(seq 1 20); do
+        pgrep -f -- "$1" >/dev/null || return 0
+        sleep 0.5
+    done
+    pkill -9 -f -- "$1" || true
 }
 
 bank_stub() {
     mkdir -p "$RUN"
-    stop_pid "$RUN/bankstub.pid"
+    stop "BankStub.dll --urls"
     nohup dotnet stubs/BankStub/bin/Debug/net10.0/BankStub.dll --urls "$STUB_URL" --keys "$KEYS" \
         > "$RUN/bankstub.log" 2>&1 &
-    echo $! > "$RUN/bankstub.pid"
     wait_for "$STUB_URL/health"
 }
 
@@ -91,8 +93,8 @@ site() {
     local name=$1 port=$2 bank=$3 encrypted=${4:-true}
     local dir=$RUN/sites/$1 fcgi=$((port + 1000)) central="http://127.0.0.1:$port"
     [ "$bank" = sbi ] && central=$STUB_URL
-    stop_pid "$RUN/$name.fcgi.pid"
-    stop_pid "$RUN/$name.nginx.pid"
+    stop "nginx -c $RUN/$name.nginx.conf"
+    stop "/applications=/:$dir "
     rm -rf "$dir"; mkdir -p "$dir"
     cp -r src/Web.config src/Global.asax src/Views src/bin src/App_Data "$dir/"
     cp -r "$KEYS" "$dir/App_Data/keys"
@@ -125,7 +127,7 @@ http {
 }
 CONF
     (cd "$dir" && nohup fastcgi-mono-server4 "/applications=/:$dir" "/socket=tcp:127.0.0.1:$fcgi" \
-        > "$RUN/$name.fcgi.log" 2>&1 & echo $! > "$RUN/$name.fcgi.pid")
+        > "$RUN/$name.fcgi.log" 2>&1 &)
     nginx -c "$RUN/$name.nginx.conf"
     wait_for "http://127.0.0.1:$port/api/dqr/test"
 }
@@ -159,6 +161,6 @@ case "${1:-}" in
         dotnet build tests/DQR_API.Tests/DQR_API.Tests.csproj
         dotnet test tests/DQR_API.Tests/DQR_API.Tests.csproj --no-build
         ;;
-    stop) for f in "$RUN"/*.pid; do stop_pid "$f"; done ;;
+    stop) stop "nginx -c $RUN/"; stop "/applications=/:$RUN/sites/"; stop "BankStub.dll --urls" ;;
     *) echo "usage: $0 build | start [idfc|icici|sbi] | test | stop" >&2; exit 2 ;;
 esac
