@@ -47,7 +47,7 @@ namespace DQR_API.Controllers
         [HttpPost]
         [Route("receiveold")]
         [BasicAuth]
-        public async Task<IHttpActionResult> ReceiveOld([FromBody] ResponseRequest request)
+        public async Task<IHttpActionResult> ReceiveOld([FromBody] IDFCCallbackResponse request)
         {
             if (request == null)
             {
@@ -68,7 +68,8 @@ namespace DQR_API.Controllers
                     $"\r\n----------------------------------------------------------";
                 logger.Log(production_logger, Constants.LogLevel.Info);
 
-                MasterResponse masterResponse = new MasterResponse();
+                request.ActualTxnId = request.TxnId;
+                MasterResponse masterResponse = new MasterResponse { ResponseRequest = request };
 
                 var callbackResponse = dbAccess.InsertCallbackResponse(masterResponse);
 

@@ -24,8 +24,10 @@ namespace DQR_API.Tests
         public static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
         public static string Key(string file) => Path.Combine(Root, ".run", "keys", file);
         public static string Dir(string site) => Path.Combine(Root, ".run", "sites", site);
-        public static readonly string ClientSecret = System.Xml.Linq.XDocument.Load(Path.Combine(Root, "src", "Web.config"))
-            .Descendants("add").First(e => (string)e.Attribute("key") == "ClientSecret").Attribute("value").Value;
+        public static readonly string ClientSecret = Setting("ClientSecret");
+
+        public static string Setting(string key) => System.Xml.Linq.XDocument.Load(Path.Combine(Root, "src", "Web.config"))
+            .Descendants("add").First(e => (string)e.Attribute("key") == key).Attribute("value").Value;
 
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromMinutes(2) };
         private static readonly Random Random = new Random();
