@@ -44,30 +44,14 @@ namespace DQR_API.Services
         public static string DecryptResponseWithPrependedIv(string encryptedData, string encryptedKey, string pfxPath, string pfxPassword)
         {
             var cert = new X509Certificate2(pfxPath, pfxPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable);
-            byte[] sessionKey;
             using (RSA rsa = cert.GetRSAPrivateKey())
             {
                 if (rsa == null)
                     throw new Exception("Private key not found in provided certificate.");
-                sessionKey = rsa.Decrypt(Convert.FromBase64String(encryptedKey), RSAEncryptionPadding.Pkcs1);
-            }
+                var sessionKey = rsa.Decrypt(Convert.FromBase64String(encryptedKey), RSAEncryptionPadding.Pkcs1);
 
-            var combined = Convert.FromBase64String(encryptedData);
-            var iv = new byte[16];
-            Buffer.BlockCopy(combined, 0, iv, 0, iv.Length);
-
-            using (var aes = new AesCryptoServiceProvider())
-            {
-                aes.Key = sessionKey;
-                aes.IV = iv;
-                aes.Mode = CipherMode.CBC;
-                aes.Padding = PaddingMode.PKCS7;
-
-                using (var decryptor = aes.CreateDecryptor())
-                {
-                    var decryptedBytes = decryptor.TransformFinalBlock(combined, iv.Length, combined.Length - iv.Length);
-                    return Encoding.UTF8.GetString(decryptedBytes);
-                }
+                // The data has the layout of the IDFC AES scheme: Base64 of the IV followed by the cipher text.
+                return JwtGeneratorIDFC.Decrypt(encryptedData, BitConverter.ToString(sessionKey).Replace("-", ""));
             }
         }
     }

@@ -22,13 +22,7 @@ namespace DQR_API.Tests
         private static string IciciCallback(long txnId, string txnStatus)
         {
             var callback = JObject.FromObject(new { merchantTranId = $"EFK{txnId}T101010", PayerVA = "payer@upi", ResponseCode = "00", RespCodeDescription = "APPROVED OR COMPLETED SUCCESSFULLY", TxnStatus = txnStatus });
-            var encrypted = CryptoService.EncryptRequest(callback.ToString(), Site.Key("client.crt"));
-            var iv = Convert.FromBase64String(encrypted.Iv);
-            var data = Convert.FromBase64String(encrypted.EncryptedData);
-            var ivAndData = new byte[iv.Length + data.Length];
-            iv.CopyTo(ivAndData, 0);
-            data.CopyTo(ivAndData, iv.Length);
-            return JObject.FromObject(new { encrypted.EncryptedKey, EncryptedData = Convert.ToBase64String(ivAndData) }).ToString();
+            return JObject.FromObject(Site.EncryptWithPrependedIv(callback.ToString(), "client.crt")).ToString();
         }
 
         private static AuthenticationHeaderValue Basic(string credentials) =>

@@ -18,17 +18,8 @@ namespace DQR_API.Tests
 
         private static string DecryptHybrid(string publicKeyFile)
         {
-            var encrypted = CryptoService.EncryptRequest(Payload, Site.Key(publicKeyFile));
-            var data = Convert.ToBase64String(Combine(Convert.FromBase64String(encrypted.Iv), Convert.FromBase64String(encrypted.EncryptedData)));
-            return Attempt(() => CryptoService.DecryptResponseWithPrependedIv(data, encrypted.EncryptedKey, Site.Key("client.pfx"), Site.ClientSecret));
-        }
-
-        private static byte[] Combine(byte[] first, byte[] second)
-        {
-            var all = new byte[first.Length + second.Length];
-            first.CopyTo(all, 0);
-            second.CopyTo(all, first.Length);
-            return all;
+            var encrypted = Site.EncryptWithPrependedIv(Payload, publicKeyFile);
+            return Attempt(() => CryptoService.DecryptResponseWithPrependedIv(encrypted.EncryptedData, encrypted.EncryptedKey, Site.Key("client.pfx"), Site.ClientSecret));
         }
 
         [Fact]

@@ -66,6 +66,14 @@ namespace DQR_API.Tests
             return JObject.Parse(body)["result"];
         }
 
+        /// <summary>The bank's hybrid form, as its answers and callbacks come: the IV in front of the data.</summary>
+        public static Models.EncryptionResult EncryptWithPrependedIv(string payload, string certificateFile)
+        {
+            var encrypted = Services.CryptoService.EncryptRequest(payload, Key(certificateFile));
+            var data = Convert.FromBase64String(encrypted.Iv).Concat(Convert.FromBase64String(encrypted.EncryptedData)).ToArray();
+            return new Models.EncryptionResult { EncryptedKey = encrypted.EncryptedKey, EncryptedData = Convert.ToBase64String(data) };
+        }
+
         public static long CountRows(string bankName, long actualTxnId)
         {
             using (var connection = new MySqlConnection("Server=127.0.0.1;Port=3306;Database=dqr_api;User ID=dqr_api;Password=dqr_api"))
