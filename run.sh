@@ -132,11 +132,16 @@ CONF
     wait_for "http://127.0.0.1:$port/api/dqr/test"
 }
 
-start() {
+# What every site needs: the build, the keys, the database and the banks' stand-in.
+services() {
     build
     keys
     database
     bank_stub
+}
+
+start() {
+    services
     site main 8080 "${1:-idfc}"
     echo "DQR_API (${1:-idfc}) on http://127.0.0.1:8080"
 }
@@ -157,7 +162,7 @@ case "${1:-}" in
     build) build ;;
     start) start "${2:-idfc}" ;;
     test)
-        build; keys; database; bank_stub; test_sites
+        services; test_sites
         dotnet build tests/DQR_API.Tests/DQR_API.Tests.csproj
         dotnet test tests/DQR_API.Tests/DQR_API.Tests.csproj --no-build
         ;;
