@@ -9,7 +9,7 @@ using Newtonsoft.Json;
 
 namespace DQR_API.Controllers
 {
-    [Route("api/callback")]
+    [RoutePrefix("api/callback")]
     public class CallbackController : ApiController
     {
         [HttpPost]
@@ -27,7 +27,7 @@ namespace DQR_API.Controllers
             catch (Exception ex)
             {
                 Trace.TraceError("Callback error: " + ex.Message);
-                return Ok(new { status = "SUCCESS", message = "Callback received with errors" });
+                return InternalServerError(ex);
             }
         }
 
@@ -35,7 +35,9 @@ namespace DQR_API.Controllers
         {
             var logPath = ConfigurationManager.AppSettings["CallbackLogPath"] ?? "~/App_Data/callbacks/";
             var fileName = string.Format("callback_{0:yyyyMMdd_HHmmss}_{1}.json", DateTime.Now, Guid.NewGuid());
-            var fullPath = Path.Combine(HttpContext.Current.Server.MapPath(logPath), fileName);
+            var folder = HttpContext.Current.Server.MapPath(logPath);
+            Directory.CreateDirectory(folder);
+            var fullPath = Path.Combine(folder, fileName);
 
             File.WriteAllText(fullPath, data);
         }

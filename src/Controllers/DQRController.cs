@@ -106,8 +106,8 @@ namespace DQR_API.Controllers
             try
             {
                 string decryptedString = string.Empty;
-                bool isICICI = ConfigurationManager.AppSettings["BankName"] == "icici";
-                bool isIDFC = ConfigurationManager.AppSettings["BankName"] == "idfc";
+                bool isICICI = _bankName == "icici";
+                bool isIDFC = _bankName == "idfc";
 
                 if (isICICI)
                 {
@@ -130,6 +130,12 @@ namespace DQR_API.Controllers
                     else
                     {
                         decryptedString = callBackResponse;
+                        // Unencrypted, only the HMAC over the rest of the callback shows that it comes from the bank.
+                        JObject signedCallback = JObject.Parse(callBackResponse);
+                        string receivedHmac = (string)signedCallback["HMAC"];
+                        signedCallback.Remove("HMAC");
+                        if (!Constants.ValidateHmac(signedCallback.ToString(Formatting.None), receivedHmac, _idfcAesKey))
+                            return Unauthorized();
                     }
 
                 }
@@ -566,7 +572,7 @@ namespace DQR_API.Controllers
                 {
                     logger.Log("Error occurred in IDFC Check Txn: " + ex.Message, Constants.LogLevel.Info);
                 }
-                return Ok();
+                return InternalServerError();
             }
         }
 

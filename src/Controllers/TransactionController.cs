@@ -8,7 +8,7 @@ using Newtonsoft.Json;
 
 namespace DQR_API.Controllers
 {
-    [Route("api/transaction")]
+    [RoutePrefix("api/transaction")]
     public class TransactionController : ApiController
     {
         private readonly ICICIApiService _apiService;

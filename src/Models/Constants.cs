@@ -20,7 +20,8 @@ namespace DQR_API.Models
 
         /// <summary>
         /// Compares uppercase hex from BitConverter without regard to case, so it also accepts the
-        /// lowercase output of ComputeHmac.
+        /// lowercase output of ComputeHmac. Every character is compared, so the time taken does not
+        /// tell how much of a guess matched.
         /// </summary>
         public static bool ValidateHmac(string payload, string receivedHmac, string secretKey)
         {
@@ -28,7 +29,11 @@ namespace DQR_API.Models
             {
                 var hash = hmac.ComputeHash(Encoding.UTF8.GetBytes(payload));
                 var computedHmac = BitConverter.ToString(hash).Replace("-", "");
-                return computedHmac.Equals(receivedHmac, StringComparison.OrdinalIgnoreCase);
+                string received = (receivedHmac ?? "").ToUpperInvariant();
+                int difference = computedHmac.Length ^ received.Length;
+                for (int i = 0; i < computedHmac.Length; i++)
+                    difference |= computedHmac[i] ^ (i < received.Length ? received[i] : 0);
+                return receivedHmac != null && difference == 0;
             }
         }
     }

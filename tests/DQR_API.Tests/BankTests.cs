@@ -46,6 +46,9 @@ namespace DQR_API.Tests
 
             var (_, unknown) = await Site.Post(Site.Idfc + "/api/dqr/CheckTransaction?orgTxnId=EFK1T000000");
             Assert.Equal("Transaction not found", (string)JObject.Parse((string)JToken.Parse(unknown))["ResDesc"]);
+
+            // Without an id the bank answers no status, and the lane is told so.
+            Assert.Equal(HttpStatusCode.InternalServerError, (await Site.Post(Site.Idfc + "/api/dqr/CheckTransaction?orgTxnId=")).status);
         }
 
         [Fact]
@@ -122,7 +125,7 @@ namespace DQR_API.Tests
         {
             long txnId = Site.NewTxnId();
             await Site.Post(Site.Icici + "/api/icici/dqr/v1/GetDynamicQr", JObject.FromObject(Lane(txnId)).ToString());
-            var (status, answer) = await Site.Post(Site.Icici + "/status",
+            var (status, answer) = await Site.Post(Site.Icici + "/api/transaction/status",
                 JObject.FromObject(new { merchantId = "400660", terminalId = "5411", merchantTranId = "EFK" + txnId }).ToString());
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal("Transaction Successful", (string)DecryptFromBank(answer)["message"]);

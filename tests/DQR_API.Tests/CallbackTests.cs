@@ -6,6 +6,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
 using DQR_API.Services;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -25,6 +26,8 @@ namespace DQR_API.Tests
             return JObject.FromObject(Site.EncryptWithPrependedIv(callback.ToString(), "client.crt")).ToString();
         }
 
+        private static readonly string AesKey = File.ReadAllText(Site.Key("aes.hex")).Trim();
+
         private static AuthenticationHeaderValue Basic(string credentials) =>
             new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials)));
 
@@ -32,8 +35,7 @@ namespace DQR_API.Tests
         public async Task IdfcEncryptedCallbackIsSavedStoredAndAnswered()
         {
             long txnId = Site.NewTxnId();
-            string aesKey = File.ReadAllText(Site.Key("aes.hex")).Trim();
-            var (status, body) = await Site.Post(Site.Idfc + "/api/dqr/receive", JwtGeneratorIDFC.Encrypt(IdfcCallback(txnId, "Transaction APPROVED").ToString(), aesKey));
+            var (status, body) = await Site.Post(Site.Idfc + "/api/dqr/receive", JwtGeneratorIDFC.Encrypt(IdfcCallback(txnId, "Transaction APPROVED").ToString(), AesKey));
             Assert.Equal(HttpStatusCode.OK, status);
             var answer = JObject.Parse(body);
             Assert.Equal("MerchantStatusUpdateResponse", (string)answer["OperationName"]);
@@ -48,10 +50,16 @@ namespace DQR_API.Tests
         }
 
         [Fact]
-        public async Task IdfcPlainCallbackKeepsADescriptionThatIsNotApproved()
+        public async Task IdfcPlainCallbackIsStoredOnlyWithItsHmacAndKeepsADescriptionThatIsNotApproved()
         {
             long txnId = Site.NewTxnId();
-            var (status, _) = await Site.Post(Site.IdfcPlain + "/api/dqr/receive", IdfcCallback(txnId, "Transaction DECLINED").ToString());
+            var callback = IdfcCallback(txnId, "Transaction DECLINED");
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Site.Post(Site.IdfcPlain + "/api/dqr/receive", callback.ToString())).status);
+            Assert.Equal(JTokenType.Null, (await Site.Stored(txnId)).Type);
+
+            callback.Remove("HMAC");
+            callback["HMAC"] = JwtGeneratorIDFC.ComputeHmac(callback.ToString(Formatting.None), AesKey);
+            var (status, _) = await Site.Post(Site.IdfcPlain + "/api/dqr/receive", callback.ToString());
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal("Transaction DECLINED", (string)(await Site.Stored(txnId))["ResDesc"]);
         }

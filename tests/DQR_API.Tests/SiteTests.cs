@@ -29,14 +29,28 @@ namespace DQR_API.Tests
         }
 
         [Fact]
-        public async Task CallbackIsWrittenToAppData()
+        public async Task CallbackIsWrittenToAppDataAndAWriteThatFailsIsAnError()
         {
+            // As on a deployment that has no callbacks folder yet.
+            string callbacks = Path.Combine(Site.Dir("sbi"), "App_Data", "callbacks");
+            Directory.Delete(callbacks, true);
             string body = "callback-" + Guid.NewGuid();
-            var (status, answer) = await Site.Post(Site.Idfc + "/receive", body);
+            var (status, answer) = await Site.Post(Site.Sbi + "/api/callback/receive", body);
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Contains("\"status\":\"SUCCESS\"", answer);
-            Assert.Contains(Directory.GetFiles(Path.Combine(Site.Dir("idfc"), "App_Data", "callbacks"), "callback_*.json"),
-                file => File.ReadAllText(file) == body);
+            Assert.Contains(Directory.GetFiles(callbacks, "callback_*.json"), file => File.ReadAllText(file) == body);
+
+            Directory.Delete(callbacks, true);
+            File.WriteAllText(callbacks, "");
+            try
+            {
+                Assert.Equal(HttpStatusCode.InternalServerError, (await Site.Post(Site.Sbi + "/api/callback/receive", body)).status);
+            }
+            finally
+            {
+                File.Delete(callbacks);
+                Directory.CreateDirectory(callbacks);
+            }
         }
 
         [Fact]
