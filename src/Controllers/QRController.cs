@@ -49,7 +49,7 @@ namespace DQR_API.Controllers
                 var merchantName = ConfigurationManager.AppSettings["MerchantName"];
                 var formattedAmount = Convert.ToDouble(request.amount).ToString("0.00", CultureInfo.InvariantCulture);
                 var currentTime = DateTime.Now;
-                var hhmmss = $"{currentTime.Hour}{currentTime.Minute}{currentTime.Second}";
+                var hhmmss = currentTime.ToString("HHmmss");
                 string timeStampForJson = DateTime.Now.ToString("yyyyMMdd_HHmmssfff");
                 var requestBody = new
                 {
@@ -169,7 +169,7 @@ namespace DQR_API.Controllers
             var rsaPublicKeyPath = ConfigurationManager.AppSettings["ICICIPublicKeyPath"];
             var formattedAmount = Convert.ToDouble(request.amount).ToString("0.00", CultureInfo.InvariantCulture);
             var currentTime = DateTime.Now;
-            var hhmmss = $"{currentTime.Hour}{currentTime.Minute}{currentTime.Second}";
+            var hhmmss = currentTime.ToString("HHmmss");
             string timeStampForJson = DateTime.Now.ToString("yyyyMMdd_HHmmssfff");
             var requestBody = new
             {
@@ -300,7 +300,7 @@ namespace DQR_API.Controllers
             var rsaPublicKeyPath = ConfigurationManager.AppSettings["ICICIPublicKeyPath"];
 
             var currentTime = DateTime.Now;
-            var hhmmss = $"{currentTime.Hour}{currentTime.Minute}{currentTime.Second}";
+            var hhmmss = currentTime.ToString("HHmmss");
             string timeStampForJson = DateTime.Now.ToString("yyyyMMdd_HHmmssfff");
             var requestBody = new
             {

@@ -209,8 +209,8 @@ namespace DQR_API.Data
         }
 
         /// <summary>
-        /// Returns the new row id, or 0 on any failure. Exceptions are swallowed and nothing is
-        /// logged, so callers can only treat 0 as an error.
+        /// Returns the new row id, or 0 on any failure. Exceptions are logged, not thrown, so
+        /// callers can only treat 0 as an error.
         /// </summary>
         public async Task<long> InsertDqrUpiTransactionAsync(
        string bankName,
@@ -364,8 +364,10 @@ namespace DQR_API.Data
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                logger = new Logger(DQR_API.Models.Constants.logDirectory);
+                logger.LogException(ex);
             }
             return 0; // Return 0 if insert failed
         }

@@ -31,36 +31,40 @@ namespace DQR_API.Services
 
             // MachineKeySet keeps the private key usable under a service account that has no
             // loaded user profile.
-            var cert = new X509Certificate2(pfxPath, pfxPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable);
-            var tokenHandler = new JwtSecurityTokenHandler();
+            using (var cert = new X509Certificate2(pfxPath, pfxPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable))
+            using (var rsa = cert.GetRSAPrivateKey())
+            {
+                var tokenHandler = new JwtSecurityTokenHandler();
 
-            var rsa = cert.GetRSAPrivateKey();
-            if (rsa == null)
-                throw new Exception("Private key not found in provided certificate.");
+                if (rsa == null)
+                    throw new Exception("Private key not found in provided certificate.");
 
-            // The kid goes into the JWT header so the token endpoint can pick the matching public
-            // key.
-            var rsaKey = new RsaSecurityKey(rsa) { KeyId = kid };
+                // The kid goes into the JWT header so the token endpoint can pick the matching public
+                // key.
+                var rsaKey = new RsaSecurityKey(rsa) { KeyId = kid };
 
-            var credentials = new SigningCredentials(rsaKey, SecurityAlgorithms.RsaSha256);
+                var credentials = new SigningCredentials(rsaKey, SecurityAlgorithms.RsaSha256);
+                // The key is disposed at the end of this call, so no cached signature provider may keep it for the next.
+                credentials.CryptoProviderFactory = new CryptoProviderFactory { CacheSignatureProviders = false };
 
-            var now = DateTimeOffset.UtcNow;
+                var now = DateTimeOffset.UtcNow;
 
-            var token = new JwtSecurityToken(
-                issuer: clientId,
-                audience: audience,
-                claims: null,
-                notBefore: now.UtcDateTime,
-                expires: now.AddMinutes(5).UtcDateTime,
-                signingCredentials: credentials
-            );
+                var token = new JwtSecurityToken(
+                    issuer: clientId,
+                    audience: audience,
+                    claims: null,
+                    notBefore: now.UtcDateTime,
+                    expires: now.AddMinutes(5).UtcDateTime,
+                    signingCredentials: credentials
+                );
 
-            token.Payload["sub"] = clientId;
-            // A fresh jti on every call makes each assertion unique even when two are made within
-            // the same second.
-            token.Payload["jti"] = Guid.NewGuid().ToString();
+                token.Payload["sub"] = clientId;
+                // A fresh jti on every call makes each assertion unique even when two are made within
+                // the same second.
+                token.Payload["jti"] = Guid.NewGuid().ToString();
 
-            return tokenHandler.WriteToken(token);
+                return tokenHandler.WriteToken(token);
+            }
 
         }
 
@@ -189,7 +193,7 @@ namespace DQR_API.Services
         {
             var cipherBytes = Convert.FromBase64String(base64Cipher);
 
-            var cert = new X509Certificate2(pfxPath, pfxPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable);
+            using (var cert = new X509Certificate2(pfxPath, pfxPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable))
             using (RSA rsa = cert.GetRSAPrivateKey())
             {
                 if (rsa == null)

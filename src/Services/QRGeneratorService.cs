@@ -24,12 +24,11 @@ namespace DQR_API.Services
         {
             try
             {
-                QRCodeGenerator qrGenerator = new QRCodeGenerator();
+                using (QRCodeGenerator qrGenerator = new QRCodeGenerator())
                 // ECC level Q can recover about a quarter of damaged modules, which helps with
                 // scanning from lane displays.
-                QRCodeData qrCodeData = qrGenerator.CreateQrCode(upiUri, QRCodeGenerator.ECCLevel.Q);
-                QRCode qrCode = new QRCode(qrCodeData);
-
+                using (QRCodeData qrCodeData = qrGenerator.CreateQrCode(upiUri, QRCodeGenerator.ECCLevel.Q))
+                using (QRCode qrCode = new QRCode(qrCodeData))
                 // Each module is drawn 20 pixels wide, so image size grows with the length of the
                 // URI.
                 using (Bitmap qrCodeImage = qrCode.GetGraphic(20))
