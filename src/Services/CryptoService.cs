@@ -16,7 +16,8 @@ namespace DQR_API.Services
         public static EncryptionResult EncryptRequest(string payload, string publicKeyPath)
         {
             using (var aes = new AesCryptoServiceProvider())
-            using (var rsa = new X509Certificate2(publicKeyPath).GetRSAPublicKey())
+            using (var cert = new X509Certificate2(publicKeyPath))
+            using (var rsa = cert.GetRSAPublicKey())
             {
                 aes.KeySize = 128;
                 aes.Mode = CipherMode.CBC;
@@ -43,7 +44,7 @@ namespace DQR_API.Services
         /// </summary>
         public static string DecryptResponseWithPrependedIv(string encryptedData, string encryptedKey, string pfxPath, string pfxPassword)
         {
-            var cert = new X509Certificate2(pfxPath, pfxPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable);
+            using (var cert = new X509Certificate2(pfxPath, pfxPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable))
             using (RSA rsa = cert.GetRSAPrivateKey())
             {
                 if (rsa == null)

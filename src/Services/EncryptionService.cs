@@ -42,7 +42,8 @@ namespace DQR_API.Services
         /// </summary>
         public string EncryptPayload(string payload)
         {
-            using (var rsa = new X509Certificate2(_publicKeyPath).GetRSAPublicKey())
+            using (var cert = new X509Certificate2(_publicKeyPath))
+            using (var rsa = cert.GetRSAPublicKey())
             {
                 return Convert.ToBase64String(rsa.Encrypt(Encoding.UTF8.GetBytes(payload), RSAEncryptionPadding.Pkcs1));
             }
