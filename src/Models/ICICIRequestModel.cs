@@ -3,7 +3,6 @@ using System.Web;
 
 namespace DQR_API.Models
 {
-    // ICICIRequestModel.cs
     public class ICICIApiRequest
     {
     }

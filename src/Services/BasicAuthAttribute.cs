@@ -1,4 +1,3 @@
-// Services/BasicAuthAttribute.cs
 using System;
 using System.Configuration;
 using System.Net;

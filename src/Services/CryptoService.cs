@@ -1,4 +1,3 @@
-// Services/CryptoService.cs
 using DQR_API.Models;
 using System;
 using System.Security.Cryptography;

@@ -1,4 +1,3 @@
-// Services/EncryptionService.cs
 using DQR_API.Models;
 using System;
 using System.Configuration;

@@ -1,4 +1,3 @@
-// Services/ICICIApiService.cs
 using DQR_API.Models;
 using System.Configuration;
 using System.Net.Http;

@@ -1,4 +1,3 @@
-// Services/JwtGeneratorIDFC.cs
 using Microsoft.IdentityModel.Tokens;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-// Services/QRGeneratorService.cs
 using DQR_API.Logger;
 using DQR_API.Models;
 using QRCoder;
