@@ -30,7 +30,7 @@ namespace DQR_API.Controllers
             _apiService = new ICICIApiService();
             _privateKeyPath = ConfigurationManager.AppSettings["ClientID"];
             _privateKeyPassword = ConfigurationManager.AppSettings["ClientSecret"];
-            logger = new global::DQR_API.Logger.Logger( Constants.logDirectory);
+            logger = new Logger.Logger(Constants.logDirectory);
             _jsonSaveService = new JsonSaveService();
             dbAccess = new DbAccess();
         }
@@ -48,8 +48,7 @@ namespace DQR_API.Controllers
                 var merchantVPA = ConfigurationManager.AppSettings["MerchantVPA"];
                 var merchantName = ConfigurationManager.AppSettings["MerchantName"];
                 var formattedAmount = Convert.ToDouble(request.amount).ToString("0.00", CultureInfo.InvariantCulture);
-                var currentTime = DateTime.Now;
-                var hhmmss = currentTime.ToString("HHmmss");
+                var hhmmss = DateTime.Now.ToString("HHmmss");
                 string timeStampForJson = DateTime.Now.ToString("yyyyMMdd_HHmmssfff");
                 var requestBody = new
                 {
@@ -73,21 +72,21 @@ namespace DQR_API.Controllers
                 string encryptedResponse = await _apiService.CallQRAPI(encryptedPayload, merchantId);
 
                 // Step 4: Decrypt and parse response
-                string deryptedString = _encryptionService.DecryptBase64WithPrivateKey(
+                string decryptedString = _encryptionService.DecryptBase64WithPrivateKey(
                encryptedResponse, _privateKeyPath, _privateKeyPassword);
 
-                await _jsonSaveService.SaveJsonAsync(deryptedString, "GetDynamicQr_" + requestBody.merchantTranId, timeStampForJson, "Response");
+                await _jsonSaveService.SaveJsonAsync(decryptedString, "GetDynamicQr_" + requestBody.merchantTranId, timeStampForJson, "Response");
 
-                var ICICIResponse = JsonConvert.DeserializeObject<ICICIQRResponse>(deryptedString);
+                var iciciResponse = JsonConvert.DeserializeObject<ICICIQRResponse>(decryptedString);
 
-                if (ICICIResponse.message == "Duplicate Merchant Transaction ID")
+                if (iciciResponse.message == "Duplicate Merchant Transaction ID")
                 {
                     return Ok("DPLMCTXNID");
                 }
                 else
                 {
                     // Step 5: Generate UPI string
-                    string qrData = GenerateUpiQrString(merchantVPA, merchantName, ICICIResponse.refId, Convert.ToDouble(request.amount), ICICIResponse.terminalId);    // add terminal id 
+                    string qrData = GenerateUpiQrString(merchantVPA, merchantName, iciciResponse.refId, Convert.ToDouble(request.amount), iciciResponse.terminalId);    // add terminal id 
 
                     // Step 6: Generate QR image
                     string qrImage = QRGeneratorService.GenerateQRCodeBase64(qrData);
@@ -98,7 +97,7 @@ namespace DQR_API.Controllers
                         status = 200,
                         message = "OK",
                         error = "00",
-                        reqId = ICICIResponse.refId,
+                        reqId = iciciResponse.refId,
                         timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
                         qrData = qrData,
                         qrImage = qrImage,
@@ -142,11 +141,7 @@ namespace DQR_API.Controllers
                 };
                 string payload = JsonConvert.SerializeObject(requestBody, Formatting.None);
                 EncryptedRequest encryptedRequest = _encryptionService.CreateEncryptedRequest(payload, "QRGeneration");
-                string requestContent = JsonConvert.SerializeObject(encryptedRequest, Newtonsoft.Json.Formatting.None);
-
                 var encryptedResponse = await _apiService.CallQRAPIWithMerchantId(encryptedRequest, merchantId);
-
-                var result = _encryptionService.DecryptResponse("", "");
 
                 return Ok(encryptedResponse);
             }
@@ -168,8 +163,7 @@ namespace DQR_API.Controllers
             var terminalId = ConfigurationManager.AppSettings["ICICITerminalId"] ?? "YOUR_TERMINAL_ID";
             var rsaPublicKeyPath = ConfigurationManager.AppSettings["ICICIPublicKeyPath"];
             var formattedAmount = Convert.ToDouble(request.amount).ToString("0.00", CultureInfo.InvariantCulture);
-            var currentTime = DateTime.Now;
-            var hhmmss = currentTime.ToString("HHmmss");
+            var hhmmss = DateTime.Now.ToString("HHmmss");
             string timeStampForJson = DateTime.Now.ToString("yyyyMMdd_HHmmssfff");
             var requestBody = new
             {
@@ -183,7 +177,7 @@ namespace DQR_API.Controllers
 
             try
             {
-                var i_id = await dbAccess.InsertDqrUpiTransactionAsync(
+                await dbAccess.InsertDqrUpiTransactionAsync(
                                "ICICI",
                                Convert.ToDecimal(requestBody.amount),
                                "INR",
@@ -244,7 +238,7 @@ namespace DQR_API.Controllers
                 OptionalParam = ""
             };
 
-            var requestContent = JsonConvert.SerializeObject(apiRequest, Newtonsoft.Json.Formatting.Indented);
+            var requestContent = JsonConvert.SerializeObject(apiRequest, Formatting.Indented);
 
 
             var httpResponse = await _apiService.CallQRAPI(requestContent, merchantId);
@@ -252,21 +246,21 @@ namespace DQR_API.Controllers
             var response = JsonConvert.DeserializeObject<EncryptionResult>(httpResponse);
 
             // Step 4: Decrypt and parse response
-            string deryptedString = CryptoService.DecryptResponseWithPrependedIv(response.EncryptedData,
+            string decryptedString = CryptoService.DecryptResponseWithPrependedIv(response.EncryptedData,
             response.EncryptedKey, _privateKeyPath, _privateKeyPassword);
 
-            await _jsonSaveService.SaveJsonAsync(deryptedString, "GetDynamicQr_" + requestBody.merchantTranId, timeStampForJson, "Response");
+            await _jsonSaveService.SaveJsonAsync(decryptedString, "GetDynamicQr_" + requestBody.merchantTranId, timeStampForJson, "Response");
 
             // Step 5: Convert API response to custom response using mapper
-            var ICICIResponse = JsonConvert.DeserializeObject<ICICIQRResponse>(deryptedString);
+            var iciciResponse = JsonConvert.DeserializeObject<ICICIQRResponse>(decryptedString);
             // Step 6: Generate UPI string
-            if (ICICIResponse.message == "Duplicate Merchant Transaction ID")
+            if (iciciResponse.message == "Duplicate Merchant Transaction ID")
             {
                 return Ok("DPLMCTXNID");
             }
             else
             {
-                string qrData = GenerateUpiQrString(merchantVPA, merchantName, ICICIResponse.refId, Convert.ToDouble(request.amount), ICICIResponse.terminalId);    // add terminal id 
+                string qrData = GenerateUpiQrString(merchantVPA, merchantName, iciciResponse.refId, Convert.ToDouble(request.amount), iciciResponse.terminalId);    // add terminal id 
 
                 // Step 6: Generate QR image
                 string qrImage = QRGeneratorService.GenerateQRCodeBase64(qrData);
@@ -277,7 +271,7 @@ namespace DQR_API.Controllers
                     status = 200,
                     message = "OK",
                     error = "00",
-                    reqId = ICICIResponse.refId,
+                    reqId = iciciResponse.refId,
                     timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
                     qrData = qrData,
                     qrImage = qrImage,
@@ -291,16 +285,12 @@ namespace DQR_API.Controllers
         [Route("CheckTransaction")]
         public async Task<IHttpActionResult> CheckTransaction(string orgTxnId)
         {
-            var merchantVPA = ConfigurationManager.AppSettings["MerchantVPA"];
-            var merchantName = ConfigurationManager.AppSettings["MerchantName"];
             // Load configuration values
             var txnIdPrefix = ConfigurationManager.AppSettings["TxnIdPrefix"] ?? "EFK";
             var merchantId = ConfigurationManager.AppSettings["ICICIMerchantId"] ?? "YOUR_MERCHANT_ID";
             var terminalId = ConfigurationManager.AppSettings["ICICITerminalId"] ?? "YOUR_TERMINAL_ID";
             var rsaPublicKeyPath = ConfigurationManager.AppSettings["ICICIPublicKeyPath"];
 
-            var currentTime = DateTime.Now;
-            var hhmmss = currentTime.ToString("HHmmss");
             string timeStampForJson = DateTime.Now.ToString("yyyyMMdd_HHmmssfff");
             var requestBody = new
             {
@@ -334,7 +324,7 @@ namespace DQR_API.Controllers
                 OptionalParam = ""
             };
 
-            var requestContent = JsonConvert.SerializeObject(apiRequest, Newtonsoft.Json.Formatting.Indented);
+            var requestContent = JsonConvert.SerializeObject(apiRequest, Formatting.Indented);
 
             // Step 3: Call ICICI API
             var httpResponse = await _apiService.CallTransactionStatusAPI(requestContent, merchantId);
@@ -342,22 +332,21 @@ namespace DQR_API.Controllers
             var response = JsonConvert.DeserializeObject<EncryptionResult>(httpResponse);
 
             // Step 4: Decrypt and parse response
-            string deryptedString = CryptoService.DecryptResponseWithPrependedIv(response.EncryptedData,
+            string decryptedString = CryptoService.DecryptResponseWithPrependedIv(response.EncryptedData,
             response.EncryptedKey, _privateKeyPath, _privateKeyPassword);
 
-            await _jsonSaveService.SaveJsonAsync(deryptedString, "GetDynamicQr_" + requestBody.merchantTranId, timeStampForJson, "Response");
+            await _jsonSaveService.SaveJsonAsync(decryptedString, "GetDynamicQr_" + requestBody.merchantTranId, timeStampForJson, "Response");
 
             // Step 5: Convert API response to custom response using mapper
-            var ICICIResponse = JsonConvert.DeserializeObject<ICICITransactionCheckModel>(deryptedString);
-            ICICIResponse.actualTxnId = orgTxnId.Split('T')[0].Replace(txnIdPrefix, "");
-            return Ok(ICICIResponse);
+            var iciciResponse = JsonConvert.DeserializeObject<ICICITransactionCheckModel>(decryptedString);
+            iciciResponse.actualTxnId = orgTxnId.Split('T')[0].Replace(txnIdPrefix, "");
+            return Ok(iciciResponse);
         }
 
         public static string GenerateUpiQrString(string merchantVpa, string merchantName, string refId, double amount, string mccCode, string splitName = null, string splitValue = null)
         {
-            var formattedAmount = amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+            var formattedAmount = amount.ToString("0.00", CultureInfo.InvariantCulture);
 
-            UriBuilder uriBuilder = new UriBuilder("upi://pay");
             string upiString = "upi://pay?pa=" + merchantVpa + "&tr=" + refId + "&am=" + formattedAmount + "&cu=INR&mc=" + mccCode;
             if (!string.IsNullOrEmpty(splitName) && !string.IsNullOrEmpty(splitValue))
             {

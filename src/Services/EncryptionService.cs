@@ -1,6 +1,5 @@
 using DQR_API.Models;
 using System;
-using System.Configuration;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -51,19 +50,6 @@ namespace DQR_API.Services
         public string DecryptBase64WithPrivateKey(string base64Cipher, string pfxPath, string pfxPassword)
         {
             return JwtGeneratorIDFC.DecryptBase64WithPrivateKey(base64Cipher, pfxPath, pfxPassword);
-        }
-
-        /// <summary>
-        /// Decrypts a hybrid answer with the client's PFX (the ClientID and ClientSecret settings).
-        /// An empty answer decrypts to an empty string.
-        /// </summary>
-        public string DecryptResponse(string encryptedKey, string encryptedData)
-        {
-            if (string.IsNullOrEmpty(encryptedKey) || string.IsNullOrEmpty(encryptedData))
-                return string.Empty;
-
-            return CryptoService.DecryptResponseWithPrependedIv(encryptedData, encryptedKey,
-                ConfigurationManager.AppSettings["ClientID"], ConfigurationManager.AppSettings["ClientSecret"]);
         }
     }
 }
