@@ -56,7 +56,7 @@ namespace DQR_API.Controllers
 
             try
             {
-                string production_logger = $"{Environment.NewLine} {Environment.NewLine}New Response Received!" +
+                string callbackLog = $"{Environment.NewLine} {Environment.NewLine}New Response Received!" +
                     $"\r\n----------------------------------------------------------" +
                     $"\r\nCallback Receive Timestamp: {DateTime.Now:yyyy-MM-dd HH:mm:ss}" +
                     $"\r\nHMAC: {request.HMAC}" +
@@ -66,7 +66,7 @@ namespace DQR_API.Controllers
                     $"\r\nRequest Timestamp: {request.TimeStamp}" +
                     $"\r\nTxnId: {request.TxnId}" +
                     $"\r\n----------------------------------------------------------";
-                logger.Log(production_logger, Constants.LogLevel.Info);
+                logger.Log(callbackLog, Constants.LogLevel.Info);
 
                 request.ActualTxnId = request.TxnId;
                 MasterResponse masterResponse = new MasterResponse { ResponseRequest = request };
@@ -157,13 +157,13 @@ namespace DQR_API.Controllers
 
                     masterResponse.ICICIResponseRequest = iciciRequest;
                     masterResponse.JsonResponse = json;
-                    var iciciTranscationIdArray = iciciRequest.merchantTranId.Split('T');
-                    var IciciActualTxnId = iciciTranscationIdArray[0].Replace(ConfigurationManager.AppSettings["TxnIdPrefix"], "");
-                    masterResponse.ICICIResponseRequest.ActualTxnId = IciciActualTxnId;
+                    var iciciTransactionIdArray = iciciRequest.merchantTranId.Split('T');
+                    var iciciActualTxnId = iciciTransactionIdArray[0].Replace(ConfigurationManager.AppSettings["TxnIdPrefix"], "");
+                    masterResponse.ICICIResponseRequest.ActualTxnId = iciciActualTxnId;
                     try
                     {
-                        masterResponse.PlazaCode = Convert.ToInt32(IciciActualTxnId.Substring(0, 1));
-                        masterResponse.LaneNo = Convert.ToInt32(IciciActualTxnId.Substring(1, 2));
+                        masterResponse.PlazaCode = Convert.ToInt32(iciciActualTxnId.Substring(0, 1));
+                        masterResponse.LaneNo = Convert.ToInt32(iciciActualTxnId.Substring(1, 2));
                     }
                     catch (Exception ex) {
                         logger.Log("Exception while assinging plaza code or lane: ", Constants.LogLevel.Info);
@@ -183,11 +183,11 @@ namespace DQR_API.Controllers
                     masterResponse.Remarks = idfcRequest.OrgTxnRefId;
                     try
                     {
-                        var idfctranscationIdArray = idfcRequest.OrgTxnRefId.Split('T');
-                      var  IdfcActualTxnId = idfctranscationIdArray[0].Replace(ConfigurationManager.AppSettings["TxnIdPrefix"], "");
-                        masterResponse.ResponseRequest.ActualTxnId = IdfcActualTxnId;
-                        masterResponse.PlazaCode = Convert.ToInt32(IdfcActualTxnId.Substring(0, 1));
-                        masterResponse.LaneNo = Convert.ToInt32(IdfcActualTxnId.Substring(1, 2));
+                        var idfcTransactionIdArray = idfcRequest.OrgTxnRefId.Split('T');
+                      var  idfcActualTxnId = idfcTransactionIdArray[0].Replace(ConfigurationManager.AppSettings["TxnIdPrefix"], "");
+                        masterResponse.ResponseRequest.ActualTxnId = idfcActualTxnId;
+                        masterResponse.PlazaCode = Convert.ToInt32(idfcActualTxnId.Substring(0, 1));
+                        masterResponse.LaneNo = Convert.ToInt32(idfcActualTxnId.Substring(1, 2));
                     }
                     catch (Exception ex) {
                         logger.Log("Exception while assinging plaza code or lane: ", Constants.LogLevel.Info);
@@ -309,12 +309,12 @@ namespace DQR_API.Controllers
                     string content = await response.Content.ReadAsStringAsync();
                     if (response.IsSuccessStatusCode)
                     {
-                        logger.Log("Response Received from IDFC is: " + response?.ToString(), Constants.LogLevel.Info);
+                        logger.Log("Response Received from IDFC is: " + response, Constants.LogLevel.Info);
                         string decryptedString = JwtGeneratorIDFC.Decrypt(content, _idfcAesKey);
                         logger.Log("Response Received from IDFC is: " + decryptedString, Constants.LogLevel.Info);
 
                         GetDynamicQrResponse finalResponse = JsonConvert.DeserializeObject <GetDynamicQrResponse>(decryptedString);
-                        GetDynamicQrResponse response1 = new GetDynamicQrResponse()
+                        GetDynamicQrResponse laneResponse = new GetDynamicQrResponse()
                         {
                             status = 200,
                             message = "OK",
@@ -326,7 +326,7 @@ namespace DQR_API.Controllers
                             actualTrnId = Convert.ToString(request.txnId),
                         };
 
-                        return Content(HttpStatusCode.OK, response1);
+                        return Content(HttpStatusCode.OK, laneResponse);
                     }
                     logger.Log("Bank Service is down: " + content,
                     Constants.LogLevel.Info);
@@ -383,7 +383,7 @@ namespace DQR_API.Controllers
             decimal amount,
             string currency,
             string secretKey,
-            string correaltionId,
+            string correlationId,
             string actualTxnId
             )
         {
@@ -405,7 +405,7 @@ namespace DQR_API.Controllers
                 txnNote = "UPI Payment",
                 virPayAddr = vpa,
                 qrInitiationMode = "15",
-                qrRefId = correaltionId,
+                qrRefId = correlationId,
                 qrRefUrl = "https://referenceurl.net",
                 qrRefCategory = "04",
                 txnAmount = new
@@ -421,9 +421,9 @@ namespace DQR_API.Controllers
 
             try
             {
-                long insert = await dbAccess.InsertDqrUpiTransactionAsync(
+                await dbAccess.InsertDqrUpiTransactionAsync(
                                     "IDFC",
-                                    Convert.ToDecimal(amount),
+                                    amount,
                                     "INR",
                                     payload.header.userId,                 // UserRefNumber
                                     payload.header.clientID,               // MID
@@ -466,27 +466,26 @@ namespace DQR_API.Controllers
             await _jsonSaveService.SaveJsonAsync(jsonNoHmac, "IDFCGenerateQR_" + merchantId, timestamp, "GenerateDQR");
 
 
-            string encrpttedJSON = JwtGeneratorIDFC.Encrypt(jsonNoHmac, _idfcAesKey);
-            logger.Log("Encrypted JSON for IDFC QR Generation is: " + encrpttedJSON, Constants.LogLevel.Info);
+            string encryptedJson = JwtGeneratorIDFC.Encrypt(jsonNoHmac, _idfcAesKey);
+            logger.Log("Encrypted JSON for IDFC QR Generation is: " + encryptedJson, Constants.LogLevel.Info);
             using (var client = new HttpClient())
             {
 
                 // Add headers
                 client.DefaultRequestHeaders.Add("Authorization", "Bearer " + bearerToken);
-                client.DefaultRequestHeaders.Add("correlationId", correaltionId);
+                client.DefaultRequestHeaders.Add("correlationId", correlationId);
                 client.DefaultRequestHeaders.Add("source", "RENREREN");
                 client.DefaultRequestHeaders.Add("scope", "acquirer-merchant-fetch-dynamic-qr merchant-upi-services-fin");
 
                 // Convert payload to byte array
-                byte[] byteArray = Encoding.UTF8.GetBytes(encrpttedJSON);
+                byte[] byteArray = Encoding.UTF8.GetBytes(encryptedJson);
 
                 // Convert payload to ByteArrayContent
                 var content = new ByteArrayContent(byteArray);
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
 
                 // Send POST request
-                HttpResponseMessage response = await client.PostAsync(_idfcQRAPIURL, content);
-                return response;
+                return await client.PostAsync(_idfcQRAPIURL, content);
             }
         }
 
@@ -533,11 +532,10 @@ namespace DQR_API.Controllers
                 HMAC = "YOUR_HMAC",
             };
             string json = JsonConvert.SerializeObject(request);
-            var url = _idfcCheckTxnUrl;
 
             
-            string encrpttedJSON = JwtGeneratorIDFC.Encrypt(json, _idfcAesKey);
-            logger.Log("Encrypted JSON for IDFC QR Generation is: " + encrpttedJSON, Constants.LogLevel.Info);
+            string encryptedJson = JwtGeneratorIDFC.Encrypt(json, _idfcAesKey);
+            logger.Log("Encrypted JSON for IDFC QR Generation is: " + encryptedJson, Constants.LogLevel.Info);
             using (var client = new HttpClient())
             {
 
@@ -547,7 +545,7 @@ namespace DQR_API.Controllers
                 client.DefaultRequestHeaders.Add("scope", "merchant-upi-services-fin");
 
                 // Convert payload to byte array
-                byte[] byteArray = Encoding.UTF8.GetBytes(encrpttedJSON);
+                byte[] byteArray = Encoding.UTF8.GetBytes(encryptedJson);
 
 
 
@@ -560,13 +558,13 @@ namespace DQR_API.Controllers
 
                 try
                 {
-                    HttpResponseMessage response = await client.PostAsync(url, content);
+                    HttpResponseMessage response = await client.PostAsync(_idfcCheckTxnUrl, content);
                     string responseString = await response.Content.ReadAsStringAsync();
-                    string decrptedString = JwtGeneratorIDFC.Decrypt(responseString, _idfcAesKey);
+                    string decryptedString = JwtGeneratorIDFC.Decrypt(responseString, _idfcAesKey);
 
                     logger.Log("\nResponse Status: " + response.StatusCode.ToString(), Constants.LogLevel.Info);
                     logger.Log("Response Content:\n" + responseString, Constants.LogLevel.Info);
-                    return Ok(decrptedString);
+                    return Ok(decryptedString);
                 }
                 catch (Exception ex)
                 {
