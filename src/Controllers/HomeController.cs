@@ -1,5 +1,4 @@
 using System.Web.Mvc;
-using Microsoft.CSharp.RuntimeBinder;
 
 namespace DQR_API.Controllers
 {

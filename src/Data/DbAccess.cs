@@ -29,7 +29,7 @@ namespace DQR_API.Data
         {
             // The logger is created per call instead of in the constructor. Other methods that
             // have not assigned it leave it null.
-            logger = new Logger(DQR_API.Models.Constants.logDirectory);
+            logger = new Logger(Constants.logDirectory);
             // -1 is returned when the insert throws, and also when BankName is neither "idfc" nor
             // "icici", because neither branch runs.
             long newId = -1;
@@ -155,7 +155,7 @@ namespace DQR_API.Data
         /// </summary>
         public ResponseRequest FetchCallbackDetails(int plazaCode, int laneNo, string txnId)
         {
-            logger = new Logger(DQR_API.Models.Constants.logDirectory);
+            logger = new Logger(Constants.logDirectory);
             ResponseRequest response = null;
             try
             {
@@ -366,7 +366,7 @@ namespace DQR_API.Data
             }
             catch (Exception ex)
             {
-                logger = new Logger(DQR_API.Models.Constants.logDirectory);
+                logger = new Logger(Constants.logDirectory);
                 logger.LogException(ex);
             }
             return 0; // Return 0 if insert failed

@@ -26,7 +26,7 @@ namespace DQR_API.Services
 
             // Reads the certificate file as text and throws if the path is missing or unreadable,
             // before the certificate is loaded.
-            var clientIdFromConfig = File.ReadAllText(pfxPath);
+            File.ReadAllText(pfxPath);
 
             // MachineKeySet keeps the private key usable under a service account that has no
             // loaded user profile.
@@ -139,8 +139,8 @@ namespace DQR_API.Services
             // bytes fails when the array is sized.
             Buffer.BlockCopy(combined, 0, iv, 0, iv.Length);
 
-            var cipherBytes = new byte[combined.Length - 16];
-            Buffer.BlockCopy(combined, 16, cipherBytes, 0, cipherBytes.Length);
+            var cipherBytes = new byte[combined.Length - iv.Length];
+            Buffer.BlockCopy(combined, iv.Length, cipherBytes, 0, cipherBytes.Length);
 
             using (var aes = new AesCryptoServiceProvider())
             {
